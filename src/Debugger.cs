@@ -1,0 +1,24 @@
+using System;
+using UnityEngine;
+
+public static class Debugger
+{
+    public static void Log(string str, params System.Object[] args)
+    {
+       str = string.Format(str, args);
+       UnityEngine.Debug.Log(str);
+    }
+
+    public static void LogWarning(string str, params System.Object[] args)
+    {
+        str = string.Format(str, args);
+        UnityEngine.Debug.LogWarning(str);
+    }
+
+    public static void LogError(string str, params System.Object[] args)
+    {
+        str = string.Format(str, args);
+        UnityEngine.Debug.LogError(str);
+    }
+
+}

@@ -202,6 +202,11 @@ namespace UnityEngine
             return Find(path);
         }
 
+        public int GetSiblingIndex()
+        {
+            return (parent == null ? EngineLoop.roots : parent.children).IndexOf(this);
+        }
+
         public void SetAsLastSibling()
         {
             List<Transform> siblings = parent == null ? EngineLoop.roots : parent.children;

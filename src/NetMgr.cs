@@ -431,7 +431,8 @@ public class NetMgr : ITick
             // 读取数据  
             int bytesRead = handler.EndReceive(ar);
 
-            // A zero-byte read normally means the peer closed; this re-arms the receive anyway.
+            // A zero-byte read means the peer closed: receiving stops and the socket is shut down,
+            // so Connected() turns false.
             if (bytesRead > 0)
             {
                
@@ -444,7 +445,7 @@ public class NetMgr : ITick
             }
             else
             {
-                handler.BeginReceive(state.Buffer, 0, StateObject.BufferSize, 0, new AsyncCallback(ReceiveCallback), state);
+                handler.Shutdown(SocketShutdown.Both);
             }
         }
         catch (Exception e)
@@ -608,6 +609,10 @@ public class NetMgr : ITick
 
                     Debug.LogWarning(cmd + " Socket Handle : " + e);
                 }
+            }
+            else if (callBacks.ContainsKey(cmd))
+            {
+                callBacks[cmd].OnReceive(cmd, data);
             }
             else
             {

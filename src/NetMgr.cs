@@ -220,8 +220,8 @@ public class NetMgr : ITick
                     SetErrorCode(1);
                     return false;
                 }
-                // Starts the receive loop; it re-arms itself from ReceiveCallback for the life of
-                // the socket.
+                // Starts the receive loop; it re-arms itself from ReceiveCallback until the peer
+                // closes.
                 Receive();
                 
             }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -22,6 +23,7 @@ public class UpdateTests
         foreach (string line in new[] { "lua/main.lua,1,print(2)", "ui/start.txt,3,", "ui/new.txt,1,new", "map/map2.txt,2,map 2" })
         {
             string[] cols = line.Split(',');
+            // No content: the packaged file, unchanged.
             string file = Path.Combine(TestGame.ServerRes, cols[0]);
             if (cols[2].Length == 0)
                 file = Path.Combine(TestGame.Streaming, "Resources/Android", cols[0]);
@@ -30,15 +32,10 @@ public class UpdateTests
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.WriteAllText(file, cols[2]);
             }
-            string md5 = Convert(MD5.HashData(File.ReadAllBytes(file)));
+            string md5 = Convert.ToHexString(MD5.HashData(File.ReadAllBytes(file))).ToLowerInvariant();
             csv.Append(cols[0] + "," + md5 + "," + cols[1] + "\n");
         }
         File.WriteAllText(Path.Combine(TestGame.ServerRes, "MD5File.csv"), csv.ToString());
-    }
-
-    private static string Convert(byte[] hash)
-    {
-        return System.Convert.ToHexString(hash).ToLowerInvariant();
     }
 
     private static GameObject Dialog()

@@ -20,9 +20,8 @@ namespace UnityEngine
             GameObject go = obj as GameObject;
             if (go != null)
             {
-                go.transform.SetParent(null, false);
-                EngineLoop.roots.Remove(go.transform);
                 go.MarkDestroyed();
+                go.transform.SetParent(null, false);
                 return;
             }
             Component c = obj as Component;

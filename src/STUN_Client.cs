@@ -202,7 +202,7 @@ namespace LumiSoft.Net.STUN.Client
             return null;
         }
 
-        // 解析 Binding Response（0x0101）：MAPPED-ADDRESS 0x0001、CHANGED-ADDRESS 0x0005，缺 MAPPED 时用 XOR-MAPPED
+        // 解析 Binding Response（0x0101）：MAPPED-ADDRESS 0x0001、CHANGED-ADDRESS 0x0005
         private static StunResult ParseResponse(byte[] buf, int n, byte[] request)
         {
             if (n < 20 || buf[0] != 0x01 || buf[1] != 0x01)
@@ -211,7 +211,6 @@ namespace LumiSoft.Net.STUN.Client
                 if (buf[i] != request[i])
                     return null;
             StunResult r = new StunResult();
-            IPEndPoint xorMapped = null;
             int end = Math.Min(n, 20 + (buf[2] << 8 | buf[3]));
             for (int pos = 20; pos + 4 <= end; )
             {
@@ -221,20 +220,16 @@ namespace LumiSoft.Net.STUN.Client
                 if (pos + len > end)
                     break;
                 if (type == 0x0001)
-                    r.mappedEP = ReadAddress(buf, pos, len, false);
+                    r.mappedEP = ReadAddress(buf, pos, len);
                 else if (type == 0x0005)
-                    r.changedEP = ReadAddress(buf, pos, len, false);
-                else if (type == 0x0020 || type == 0x8020)
-                    xorMapped = ReadAddress(buf, pos, len, true);
+                    r.changedEP = ReadAddress(buf, pos, len);
                 pos += (len + 3) & ~3;
             }
-            if (r.mappedEP == null)
-                r.mappedEP = xorMapped;
             return r.mappedEP == null ? null : r;
         }
 
-        // 地址属性：1字节保留、1字节地址族（1 IPv4）、2字节端口、地址；XOR 类与消息头第4字节起的内容异或
-        private static IPEndPoint ReadAddress(byte[] buf, int pos, int len, bool xor)
+        // 地址属性：1字节保留、1字节地址族（1 IPv4）、2字节端口、地址
+        private static IPEndPoint ReadAddress(byte[] buf, int pos, int len)
         {
             int addrLen = buf[pos + 1] == 0x01 ? 4 : 16;
             if (len < 4 + addrLen)
@@ -242,12 +237,6 @@ namespace LumiSoft.Net.STUN.Client
             int port = buf[pos + 2] << 8 | buf[pos + 3];
             byte[] addr = new byte[addrLen];
             Array.Copy(buf, pos + 4, addr, 0, addrLen);
-            if (xor)
-            {
-                port ^= buf[4] << 8 | buf[5];
-                for (int i = 0; i < addrLen; i++)
-                    addr[i] ^= buf[4 + i];
-            }
             return new IPEndPoint(new IPAddress(addr), port);
         }
 
@@ -351,12 +340,7 @@ namespace LumiSoft.Net.STUN.Client
                 info.localEP = new IPEndPoint(local, localPort);
             info.lastMappingPort = lastMappingPort;
             lock (clients)
-            {
-                ClientInfo old;
-                if (clients.TryGetValue(userID, out old) && old.publicEP.Address.Equals(ip))
-                    info.heardEP = old.heardEP;   // 公网地址没变时保留已打通的端点
                 clients[userID] = info;
-            }
         }
 
         // 发往最近收到其数据的端点；否则同一 NAT（公网地址相同）发内网端点；否则发公网端点

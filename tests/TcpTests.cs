@@ -61,13 +61,6 @@ public class TcpTests : IDisposable
         return new byte[] { (byte)len, (byte)(len >> 8), 0, (byte)cmd, (byte)(cmd >> 8) }.Concat(body).ToArray();
     }
 
-    private static PackStream Stream(byte[] bytes)
-    {
-        PackStream ps = new PackStream();
-        ps.Write(bytes, 0, bytes.Length);
-        return ps;
-    }
-
     /// <summary>Runs frames until the server has n bytes from the game, then reads them.</summary>
     private byte[] Read(int n)
     {
@@ -84,8 +77,8 @@ public class TcpTests : IDisposable
         NetMgr.Inst.AddListener(101, (Action<int, LuaStringBuffer>)Lua);
         NetMgr.Inst.AddListener(102, (Action<int, LuaStringBuffer>)Lua);
         byte[] a = Frame(201, 1, 2, 3), b = Frame(202, 4);
-        NetMgr.Inst.SendByte(Stream(a));
-        NetMgr.Inst.SendByte(Stream(b));
+        NetMgr.Inst.SendByte(TestGame.Stream(a));
+        NetMgr.Inst.SendByte(TestGame.Stream(b));
         Assert.Equal(a.Concat(b).ToArray(), Read(a.Length + b.Length));
         NetMgr.Inst.Send(301, new TcpTestMsg { Id = 42, Name = "hero" });
         byte[] head = Read(5);
@@ -104,17 +97,17 @@ public class TcpTests : IDisposable
         Assert.Equal(2, got.Count);
         // 10062 goes out synchronously, without a frame.
         byte[] close = Frame(10062, 1);
-        NetMgr.Inst.SendCloseProtol10062(Stream(close));
+        NetMgr.Inst.SendCloseProtol10062(TestGame.Stream(close));
         byte[] buf = new byte[close.Length];
         Assert.Equal(close.Length, peer.Receive(buf));
         Assert.Equal(close, buf);
         // Release, then a new connection works from a clean state.
-        NetMgr.Inst.SendByte(Stream(a));
+        NetMgr.Inst.SendByte(TestGame.Stream(a));
         NetMgr.Inst.Release();
         Assert.False(NetMgr.Inst.Connected());
         peer.Close();
         Connect();
-        NetMgr.Inst.SendByte(Stream(b));
+        NetMgr.Inst.SendByte(TestGame.Stream(b));
         Assert.Equal(b, Read(b.Length));
         peer.Send(Frame(102, 5));
         Assert.True(TestGame.RunUntil(() => got.Count == 3));
@@ -177,7 +170,7 @@ public class TcpTests : IDisposable
         Assert.True(TestGame.RunUntil(() => !NetMgr.Inst.Connected()));
         int frame = Time.frameCount;
         Assert.True(TestGame.RunUntil(() => Time.frameCount >= frame + 20));
-        PackStream ps = Stream(Frame(201, 1));
+        PackStream ps = TestGame.Stream(Frame(201, 1));
         NetMgr.Inst.SendByte(ps);
         Assert.Equal(0, ps.Length);
         TestGame.RunUntil(() => Time.frameCount >= frame + 40);

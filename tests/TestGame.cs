@@ -75,6 +75,14 @@ static class TestGame
         return true;
     }
 
+    /// <summary>A PackStream holding the bytes, as the scripts fill one.</summary>
+    public static PackStream Stream(params byte[] bytes)
+    {
+        PackStream ps = new PackStream();
+        ps.Write(bytes, 0, bytes.Length);
+        return ps;
+    }
+
     public static int FreeTcpPort()
     {
         TcpListener l = new TcpListener(IPAddress.Loopback, 0);

@@ -49,13 +49,6 @@ public class UdpTests : IDisposable
         NetMgr.Inst.AddClientInfo(id, 2, STUN_NetType.OpenInternet, 127, 0, 0, 1, port, 127, 0, 0, 1, port, port);
     }
 
-    private static PackStream Stream(params byte[] bytes)
-    {
-        PackStream ps = new PackStream();
-        ps.Write(bytes, 0, bytes.Length);
-        return ps;
-    }
-
     [Fact]
     public void PrepareFindsOpenInternet()
     {
@@ -75,7 +68,7 @@ public class UdpTests : IDisposable
         byte[] body = null;
         NetMgr.Inst.AddListener(15001, (Action<int, LuaStringBuffer>)((cmd, buf) => body = buf.buffer));
 
-        NetMgr.Inst.UDPSend(7, Stream(1, 2, 3, 4));
+        NetMgr.Inst.UDPSend(7, TestGame.Stream(1, 2, 3, 4));
         IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, peer.Receive(ref from));
         Assert.Equal(localPort, from.Port);
@@ -88,7 +81,7 @@ public class UdpTests : IDisposable
 
         // 关闭打洞后不再发送
         NetMgr.Inst.SetNeedHolePunching(false);
-        NetMgr.Inst.UDPSend(7, Stream(5));
+        NetMgr.Inst.UDPSend(7, TestGame.Stream(5));
         peer.Client.ReceiveTimeout = 300;
         Assert.Throws<SocketException>(() => peer.Receive(ref from));
     }
@@ -102,7 +95,7 @@ public class UdpTests : IDisposable
         byte[] body = null;
         NetMgr.Inst.AddListener(15002, (Action<int, LuaStringBuffer>)((cmd, buf) => body = buf.buffer));
 
-        NetMgr.Inst.UnidirectionGuessTargetPort(8, Stream(4, 5, 6), 0, 2, peerPort - 5, peerPort + 5);
+        NetMgr.Inst.UnidirectionGuessTargetPort(8, TestGame.Stream(4, 5, 6), 0, 2, peerPort - 5, peerPort + 5);
         IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
         Assert.Equal(new byte[] { 4, 5, 6 }, peer.Receive(ref from));
 

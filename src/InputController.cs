@@ -40,6 +40,7 @@ public class InputController : MonoBehaviour
 		if(isBoadrOpen == false)		
 		{
 			keyboard = TouchScreenKeyboard.Open(tempStr, TouchScreenKeyboardType.Default, false, false, false);			
+			isBoadrOpen = true;
 		}
 	}
 }

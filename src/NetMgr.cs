@@ -75,6 +75,7 @@ public class NetMgr : ITick
     public void PrepareUDP(NTGCallBack prepareCallBack,string stunServerAddr , int stunServerPort)
     {
         this.udpPreparedCallBack = prepareCallBack;
+        UDPDisconnect();
         // Only stores the callback; Update reports the result once stunClient.isInitialized turns
         // true and then clears the callback.
         stunClient = new STUN_Client(stunServerAddr, stunServerPort);
@@ -197,6 +198,10 @@ public class NetMgr : ITick
     /// <param name="port">port</param>
     public bool Connect(string ip, int port)
     {
+        if (mSocket != null)
+        {
+            mSocket.Close();
+        }
         //创建Scoket（其中的IP地址类型:InterNetwork:IPV4）  
         mSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         // A new socket is created just above, so this check only fails if construction misbehaves.
@@ -205,16 +210,17 @@ public class NetMgr : ITick
             try
             {
                 connectDone.Reset();
+                isConnect = false;
                 mSocket.BeginConnect(ip, port, new AsyncCallback(ConnectCallback), mSocket);
-                // Waits at most 6 s. A failed connect never sets the event, so it shows up here as
-                // a timeout.
+                // Waits at most 6 s; the callback sets the event whether the connect succeeded or
+                // failed.
                 bool isNotTimeout = connectDone.WaitOne(6000, false);
                 //设置最大发送数据为
                 mSocket.SendBufferSize = ALLOWED_MAX_PACKET_LEN;
 
-                // Timeout counts as failure only if the callback has not already flagged success;
-                // isConnect is set before EndConnect, so a late callback can race this check.
-                if (!isNotTimeout && !isConnect)
+                // Fails unless the callback has flagged success; isConnect is set only after
+                // EndConnect succeeds. A failed callback has already set error code 2.
+                if (!isConnect)
                 {
                     //标记连接超时
                     SetErrorCode(1);
@@ -228,6 +234,7 @@ public class NetMgr : ITick
             catch (Exception e)
             {
                 Debug.Log("socket connect exception " + e + " Connected " + mSocket.Connected);
+                return false;
             }
         }
         else
@@ -247,13 +254,11 @@ public class NetMgr : ITick
         
         try
         {
+            Socket mSocket = (Socket)ar.AsyncState;
+            // Throws when the connect failed, which leads to the catch and error code 2.
+            mSocket.EndConnect(ar);
             //连接成功标记  
             isConnect = true;
-            Socket mSocket = (Socket)ar.AsyncState;
-            // Throws when the connect failed, which leads to the catch and error code 2;
-            // connectDone is then left unset.
-            mSocket.EndConnect(ar);
-            connectDone.Set();
 
         }
         catch (Exception e)
@@ -265,7 +270,7 @@ public class NetMgr : ITick
             Debug.Log("ConnectCallback Exception !" + e);
         }finally
         {
-
+            connectDone.Set();
         }
         
     }
@@ -324,9 +329,14 @@ public class NetMgr : ITick
             mHandleQueue.Clear();
 
         this.UDPDisconnect();
+        if (mSocket != null)
+        {
+            mSocket.Close();
+        }
         mSocket = null;
-        // Cleared a second time, here without the lock.
-        mHandleQueue.Clear();
+        // Cleared a second time, after the socket is closed.
+        lock (((ICollection)mHandleQueue).SyncRoot)
+            mHandleQueue.Clear();
         sendQuene.Clear();
         errorCode = 0;
         isConnect = false;

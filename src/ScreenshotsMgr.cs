@@ -82,6 +82,7 @@ public class ScreenshotsMgr
         // JPEG at quality 40 written under a .png name; readers must decode by content, not by
         // extension.
         File.WriteAllBytes(filename, screenShot.EncodeToJPG(40));
+        UnityEngine.Object.Destroy(screenShot);
     }
 
     public void SetTouxiang(string imageName)

@@ -71,7 +71,7 @@ public class UpdateController
             ticker.StartCoroutine(CheckVersion());
             isStarted = true;
         }
-        else
+        else if (!enabled)
             UpdateOK();
     }
 
@@ -229,7 +229,7 @@ public class UpdateController
         if (netUpperVersion > localUpperVersion)
         {
             VersionTooOldPopup(view.notificationGO);
-            yield return false;
+            yield break;
         }
 
         if (netVer > localVersion)
@@ -260,6 +260,7 @@ public class UpdateController
     IEnumerator DoUpdate()
     {
         Dictionary<string, MD5Object> needUpdate = new Dictionary<string, MD5Object>();
+        updateCount = 0;
         //客户端当前MD5
         if (string.IsNullOrEmpty(localMD5Str))
         {
@@ -275,6 +276,7 @@ public class UpdateController
             if (!string.IsNullOrEmpty(www.error))
             {
                 Debug.LogWarning("Get Server MD5File: " + www.error);
+                UpdateFailed();
                 yield break;
             }
 
@@ -298,6 +300,11 @@ public class UpdateController
                 //需要更新的List
                 if (!defaultList.Contains("|" + nlist + "|"))
                 {
+                    //不更新的文件保留客户端的MD5，没有的留空，以后开放该资源组时再下载
+                    MD5Object skipMD5Obj;
+                    localMD5Map.TryGetValue(kvp.Key, out skipMD5Obj);
+                    netMD5Obj.md5 = skipMD5Obj == null ? string.Empty : skipMD5Obj.md5;
+                    netMD5Obj.path = skipMD5Obj == null ? string.Empty : skipMD5Obj.path;
                     continue;
                 }
 
@@ -350,6 +357,7 @@ public class UpdateController
                 if (!IsInsideFolder(PathMgr.Inst.WriteablePath, netMD5Obj.key))
                 {
                     Debug.LogError("Invalid update file name: " + netMD5Obj.key);
+                    UpdateFailed();
                     break;
                 }
                 string updateUrl = url + netMD5Obj.key;
@@ -360,6 +368,16 @@ public class UpdateController
                     if (!string.IsNullOrEmpty(wwwData.error))
                     {
                         Debug.LogError(wwwData.error + " Failed @ " + updateUrl);
+                        UpdateFailed();
+                        break;
+                    }
+
+                    //下载的文件要和服务器MD5表一致
+                    string md5 = BitConverter.ToString(MD5.Create().ComputeHash(wwwData.bytes)).Replace("-", "").ToLower();
+                    if (md5 != netMD5Obj.md5)
+                    {
+                        Debug.LogError("MD5 mismatch @ " + updateUrl);
+                        UpdateFailed();
                         break;
                     }
 
@@ -379,6 +397,11 @@ public class UpdateController
                             Debug.Log("\n更新完毕 !");
                             UpdateOK();
                         }
+                    }
+                    else
+                    {
+                        UpdateFailed();
+                        break;
                     }
                 }
             }
@@ -457,6 +480,18 @@ public class UpdateController
 		popupView.Show ();
 		popupView.SentContentExit("陛下，奴婢实在是做不到啊");
 	}
+
+    //下载失败，和连不上网一样让玩家重试，3次后退出
+    private void UpdateFailed()
+    {
+        needtry ++;
+        if(needtry < 3)
+        {
+            TryToConnectNetPopup(view.notificationGO);
+        }else{
+            LeaveGamePopup(view.notificationGO);
+        }
+    }
 
     void UpdateOK()
     {

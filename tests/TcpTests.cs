@@ -184,10 +184,12 @@ public class TcpTests : IDisposable
     {
         Stopwatch sw = Stopwatch.StartNew();
         Assert.False(NetMgr.Inst.Connect("127.0.0.1", TestGame.FreeTcpPort()));
-        Assert.True(sw.ElapsedMilliseconds >= 5500);
+        Assert.True(sw.ElapsedMilliseconds < 3000);
         Assert.False(NetMgr.Inst.Connected());
         Assert.False(Logged("链接异常，请重试"));
         EngineLoop.Frame(0.02f);
         Assert.True(Logged("链接异常，请重试"));
+        // BeginConnect itself throws: an IPv6 address on the IPv4 socket.
+        Assert.False(NetMgr.Inst.Connect("::1", TestGame.FreeTcpPort()));
     }
 }

@@ -70,6 +70,8 @@ public class UpdateTests
         Assert.Equal("2", File.ReadAllText(writeable + "Version.txt"));
         Assert.Contains("lua/main.lua,", File.ReadAllText(writeable + "MD5File.csv"));
         Assert.Contains("," + writeable + "ui/new.txt", File.ReadAllText(writeable + "MD5File.csv"));
+        // The closed group's file keeps the packaged md5, so it is downloaded once the group opens.
+        Assert.Contains("map/map2.txt,218a68201e0ef2bd9d436fc9f5bd091d,2\n", File.ReadAllText(writeable + "MD5File.csv"));
         Assert.Equal("file://" + writeable + "lua/main.lua", PathMgr.Inst.GetResPath("lua/main.lua"));
         Assert.Equal("file://" + writeable + "ui/new.txt", PathMgr.Inst.GetResPath("ui/new.txt"));
         Assert.Equal(PathMgr.Inst.PkgPath + "map/map2.txt", PathMgr.Inst.GetResPath("map/map2.txt"));
@@ -82,6 +84,10 @@ public class UpdateTests
         Serve("2");
         TestGame.Load();
         Text progressText = GameObject.Find("StartDlg/ProgressText").GetComponent<Text>();
+        // Update pressed again while the first run is still checking.
+        EngineLoop.Frame(0.02f);
+        GameObject.Find("StartDlg").GetComponent<UpdateView>().updateBtn.onClick.Invoke();
+        Assert.False(StartDlgClosed());
         Assert.True(TestGame.RunUntil(StartDlgClosed));
         Assert.Equal("100.00%", progressText.text);
         Assert.Null(Dialog());
@@ -126,8 +132,30 @@ public class UpdateTests
         Serve("2,1");
         TestGame.Load();
         Assert.Contains("版本太老了", DialogText());
+        TestGame.RunUntil(() => false, 500);
+        Assert.False(StartDlgClosed());
+        Assert.False(File.Exists(Path.Combine(TestGame.Persistent, "Resources/Android/ui/new.txt")));
         Click("Confirm");
         Assert.True(EngineLoop.quit);
+    }
+
+    [Fact]
+    public void AFailedOrWrongDownloadAsksToTryAgainAndTheRetryCompletes()
+    {
+        Serve("2");
+        string served = Path.Combine(TestGame.ServerRes, "ui/new.txt");
+        File.Delete(served);
+        TestGame.Load();
+        Assert.Contains("连接网络失败1次", DialogText());
+        // Not what the server's MD5File lists.
+        File.WriteAllText(served, "changed");
+        Click("Confirm");
+        Assert.Contains("连接网络失败2次", DialogText());
+        Assert.False(File.Exists(Path.Combine(TestGame.Persistent, "Resources/Android/ui/new.txt")));
+        File.WriteAllText(served, "new");
+        Click("Confirm");
+        Assert.True(TestGame.RunUntil(StartDlgClosed));
+        AssertUpdated();
     }
 
     [Fact]

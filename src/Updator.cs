@@ -427,7 +427,10 @@ public class UpdateController
         dialog.transform.SetParent (canvas.transform,false);
         Vector3 localPos = dialog.transform.localPosition;
 		dialog.transform.localPosition = new Vector3(localPos.x, localPos.y, localPos.z + 1200);
-        InfomationPopupView popupView = dialog.AddComponent<InfomationPopupView>();
+        //弹窗只挂一个InfomationPopupView，否则按钮会回调之前每个弹窗的方法
+        InfomationPopupView popupView = dialog.GetComponent<InfomationPopupView>();
+        if (popupView == null)
+            popupView = dialog.AddComponent<InfomationPopupView>();
         popupView.SetCallback(StartHotFix);
 		popupView.Show ();
 		popupView.SetContent("然而你使用的并不是wifi，流量很要命哦");
@@ -440,7 +443,9 @@ public class UpdateController
         dialog.transform.SetParent (canvas.transform,false);
         Vector3 localPos = dialog.transform.localPosition;
 		dialog.transform.localPosition = new Vector3(localPos.x, localPos.y, localPos.z + 1200);
-        InfomationPopupView popupView = dialog.AddComponent<InfomationPopupView>();
+        InfomationPopupView popupView = dialog.GetComponent<InfomationPopupView>();
+        if (popupView == null)
+            popupView = dialog.AddComponent<InfomationPopupView>();
         popupView.SetCallback(QuitGame);
 		popupView.Show ();
 		popupView.SentContentExit("亲，版本太老了，快去更新哟!\r\n更多资讯请关注www.game-portal.example");
@@ -456,7 +461,7 @@ public class UpdateController
 		dialog.transform.localPosition = new Vector3(localPos.x, localPos.y, localPos.z + 1200);
 
 		InfomationPopupView popupView;
-		if(needtry <= 1){
+		if(dialog.GetComponent<InfomationPopupView>() == null){
 			popupView = dialog.AddComponent<InfomationPopupView>();
 		}else{
 			popupView = dialog.GetComponent<InfomationPopupView>();

@@ -161,12 +161,18 @@ public class UpdateTests
     [Fact]
     public void OnMobileDataConfirmDownloadsAndRefuseQuits()
     {
+        // The first check fails, the retry asks about mobile data: Confirm runs only that dialog's answer.
         Serve("2");
+        TestGame.ServeResources(false);
         TestGame.Load();
         Application.internetReachability = NetworkReachability.ReachableViaCarrierDataNetwork;
+        Assert.Contains("连接网络失败1次", DialogText());
+        TestGame.ServeResources(true);
+        Click("Confirm");
         Assert.Contains("流量", DialogText());
         Click("Confirm");
         Assert.True(TestGame.RunUntil(StartDlgClosed));
+        Assert.Null(Dialog());
         AssertUpdated();
 
         TestGame.Load();

@@ -214,7 +214,7 @@ public class NetMgr : ITick
                 mSocket.BeginConnect(ip, port, new AsyncCallback(ConnectCallback), mSocket);
                 // Waits at most 6 s; the callback sets the event whether the connect succeeded or
                 // failed.
-                bool isNotTimeout = connectDone.WaitOne(6000, false);
+                connectDone.WaitOne(6000, false);
                 //设置最大发送数据为
                 mSocket.SendBufferSize = ALLOWED_MAX_PACKET_LEN;
 

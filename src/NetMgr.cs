@@ -164,9 +164,8 @@ public class NetMgr : ITick
     {
         if (this.stunClient != null)
         {
-            var bytes = ps.ToArray();
             PackageOut pkg = new PackageOut();
-            pkg.dataByte = bytes;
+            pkg.dataByte = ps.ToArray();
             this.stunClient.SendPackage(target, pkg);
         }
     }
@@ -310,9 +309,8 @@ public class NetMgr : ITick
 
     public void SendCloseProtol10062(PackStream ps)
     {
-        var bytes = ps.ToArray();
         PackageOut pkg = new PackageOut();
-        pkg.dataByte = bytes;
+        pkg.dataByte = ps.ToArray();
         SocketError socketError;
         // Synchronous send that bypasses sendQuene, so it goes out ahead of any queued batch.
         mSocket.Send(pkg.dataByte, 0, pkg.dataByte.Length, SocketFlags.None, out socketError);
@@ -518,7 +516,7 @@ public class NetMgr : ITick
                 byte[] tmp = new byte[tmplen - 3];
                 ms.Read(tmp, 0, tmplen - 3);
                 PackageIn package = new PackageIn();
-                package.cmd = (UInt16)tmpMsg;
+                package.cmd = tmpMsg;
                 package.data = tmp;
                 lock (((ICollection)mHandleQueue).SyncRoot)
                     mHandleQueue.Enqueue(package);
@@ -605,14 +603,12 @@ public class NetMgr : ITick
 
             int cmd = target.cmd;
             byte[] data = target.data;
-            Action<int, LuaStringBuffer> luaFunc;
 
             if (luaCallBacks.ContainsKey(cmd))
             {
                 try
                 {
-                    luaFunc = luaCallBacks[cmd];
-                    luaFunc(cmd, new LuaStringBuffer(data));
+                    luaCallBacks[cmd](cmd, new LuaStringBuffer(data));
                 }
                 catch (Exception e)
                 {
@@ -660,8 +656,7 @@ public class NetMgr : ITick
         }
         else if (this.sendRequestQueue.Count == 1)
         {
-            PackageOut pkg1 = this.sendRequestQueue.Dequeue();
-            return pkg1.dataByte;
+            return this.sendRequestQueue.Dequeue().dataByte;
         }
 
         bool post = false;
@@ -677,7 +672,7 @@ public class NetMgr : ITick
             totalLen = pkg.dataByte.Length + totalLen;
             // totalLen already includes the peeked packet, so a packet that will not fit is left
             // in the queue.
-            if (totalLen < NetMgr.PACK_PACKAT_SIZE)
+            if (totalLen < NetMgr.PACK_PACKET_SIZE)
             {
                 packet = ByteAdd(packet, pkg.dataByte);
                 this.sendRequestQueue.Dequeue();
@@ -707,7 +702,7 @@ public class NetMgr : ITick
         return final;
     }
 
-    private const int PACK_PACKAT_SIZE = 8000;
+    private const int PACK_PACKET_SIZE = 8000;
 
 
 
@@ -751,7 +746,7 @@ public class NetMgr : ITick
                             try
                             {
                                 Socket handler = (Socket)asyncRet.AsyncState;
-                                int bytesSent = handler.EndSend(asyncRet);
+                                handler.EndSend(asyncRet);
                             }
                             catch (Exception e)
                             {
@@ -790,9 +785,8 @@ public class NetMgr : ITick
     {
         if (Connected())
         {
-            var bytes = ps.ToArray();
             PackageOut pkg = new PackageOut();
-            pkg.dataByte = bytes;
+            pkg.dataByte = ps.ToArray();
             SendPackage(pkg);
         }
         else
@@ -812,7 +806,7 @@ public class NetMgr : ITick
         if (Connected())
         {
             PackageOut pkg = new PackageOut();
-            pkg.cmd = (short)cmdCode;
+            pkg.cmd = cmdCode;
             pkg.data = proto;
             SendPackage(pkg);
         }
@@ -823,7 +817,7 @@ public class NetMgr : ITick
         try
         {
             Socket handler = (Socket)ar.AsyncState;
-            int bytesSent = handler.EndSend(ar);
+            handler.EndSend(ar);
         }
         catch (Exception e)
         {

@@ -64,8 +64,8 @@ public class InfomationPopupView : BaseView
 
         _title.text = TITLE_TONGZHI;
 
-        Vector3 postion = _confirmBtn.transform.localPosition;
-        _confirmBtn.transform.localPosition = new Vector3(0, postion.y, postion.z);
+        Vector3 position = _confirmBtn.transform.localPosition;
+        _confirmBtn.transform.localPosition = new Vector3(0, position.y, position.z);
 		GameObject textObj = _confirmBtn.transform.Find("ConfirmText").gameObject;
 		Text textCmp = textObj.GetComponent<Text>();
 		textCmp.text = "知道了";

@@ -51,8 +51,7 @@ public class PathMgr
         writeableLoadPath = header + writeablePath;
 
         string cfg = FileMgr.Inst.ReadFile(Application.streamingAssetsPath + "/Config/ServerCfg.txt");
-        string[] cfgArr = new string[8];
-        cfgArr = cfg.Split(new[] { '|' });
+        string[] cfgArr = cfg.Split('|');
         ResSeverAddress = cfgArr[1];
         AppSeverAddress = cfgArr[5];
         AppSeverPort = cfgArr[7];
@@ -116,12 +115,12 @@ public class PathMgr
             return pkgRes;
         }
 
-        MD5Object md5Str;
-        if (resMap.TryGetValue(resKey, out md5Str))
+        MD5Object md5Obj;
+        if (resMap.TryGetValue(resKey, out md5Obj))
         {
-            if (md5Str.path != string.Empty)
+            if (md5Obj.path != string.Empty)
             {
-                return "file://" + md5Str.path;
+                return "file://" + md5Obj.path;
             }
             else
             {

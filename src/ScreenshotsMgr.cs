@@ -30,9 +30,9 @@ public class ScreenshotsMgr
         }
     }
 
-    public void Init(MonoBehaviour itick)
+    public void Init(MonoBehaviour tick)
     {
-        ticker = itick;
+        ticker = tick;
     }
 
     public void DesShot(string path)

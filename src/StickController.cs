@@ -57,9 +57,9 @@ public class StickController : MonoBehaviour
 	
 	void DoOnPress(Vector3 pressPos, int fingerId)
 	{
-		Vector2 resutVec = new Vector2();
-		RectTransformUtility.ScreenPointToLocalPointInRectangle(transform as RectTransform, new Vector2(pressPos.x,pressPos.y), uicamera, out resutVec);
-		Vector3 scrPos = new Vector3(resutVec.x, resutVec.y);
+		Vector2 resultVec;
+		RectTransformUtility.ScreenPointToLocalPointInRectangle(transform as RectTransform, new Vector2(pressPos.x,pressPos.y), uicamera, out resultVec);
+		Vector3 scrPos = new Vector3(resultVec.x, resultVec.y);
 		// 左摇杆重新设置
 		if (pressFinger < 0)
 		{
@@ -72,9 +72,9 @@ public class StickController : MonoBehaviour
 			//已经存在摇杆
 			Vector3 localScr = scrPos - area.localPosition;
 			localScr.z = 0;
-			float lensqr = localScr.magnitude;
+			float len = localScr.magnitude;
 			
-			if(lensqr > maxbianjie)									
+			if(len > maxbianjie)									
 			{				
 				Vector3 moveVec = localScr.normalized * maxbianjie;
 				Vector3 tmpMovepos = scrPos - moveVec;
@@ -84,7 +84,7 @@ public class StickController : MonoBehaviour
 				}
 				area.localPosition = tmpMovepos;
 				stick.localPosition = moveVec;
-				SetOutput(localScr.x/lensqr, localScr.y/lensqr, fingerId);
+				SetOutput(localScr.x/len, localScr.y/len, fingerId);
 			}
 			else
 			{
@@ -103,10 +103,10 @@ public class StickController : MonoBehaviour
 		{
 			for(int i = 0;i < allTouch.Length;++i)
 			{
-				Touch noTouch = allTouch[i];
-				if(noTouch.position.x >= Screen.width * 0.6f)
+				Touch touch = allTouch[i];
+				if(touch.position.x >= Screen.width * 0.6f)
 					continue;
-				DoOnPress(noTouch.position,noTouch.fingerId);
+				DoOnPress(touch.position,touch.fingerId);
 				break;
 			}
 		}
@@ -115,10 +115,10 @@ public class StickController : MonoBehaviour
 			// 已经存在运动摇杆
 			for(int i = 0;i < allTouch.Length;++i)
 			{
-				Touch noTouch = allTouch[i];
-				if(pressFinger != noTouch.fingerId)
+				Touch touch = allTouch[i];
+				if(pressFinger != touch.fingerId)
 					continue;
-				DoOnPress(noTouch.position,pressFinger);
+				DoOnPress(touch.position,pressFinger);
 				return;
 			}
 			// 还未return，说明没找到

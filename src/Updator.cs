@@ -10,8 +10,8 @@ public class UpdateController
 {	
     private int localVersion;
     //CSV文件管理
-    private string MD5File = "MD5File.csv";
-    private string VersionFile = "Version.txt";
+    private string MD5File = PathMgr.MD5File;
+    private string VersionFile = PathMgr.VersionFile;
     private string url = "http://" + PathMgr.Inst.ResSeverAddress + PathMgr.Inst.ResPath + "/Android/";//服务器地址
 
     public int needUpdateCount = 0;
@@ -48,7 +48,7 @@ public class UpdateController
     {
 		string openGameList = PlayerPrefs.GetString("OpenGameList");
 		if(openGameList.Length > 0){
-			defaultList = openGameList.ToString();
+			defaultList = openGameList;
         }else{
 			PlayerPrefs.SetString("OpenGameList", defaultList);
 		}
@@ -113,15 +113,15 @@ public class UpdateController
         string pkgVersion = FileMgr.Inst.ReadFile(PathMgr.Inst.PkgPath + VersionFile);
         string wrVersion = FileMgr.Inst.ReadFile(PathMgr.Inst.WriteableLoadPath + VersionFile);
 
-        string[] pkgVerJsom = new string[2];
+        string[] pkgVerJson = new string[2];
         string[] wriVerJson = new string[2];
 
         //版本文件不为空
         if (!string.IsNullOrEmpty(pkgVersion))
         {
-            pkgVerJsom = pkgVersion.Split(',');
+            pkgVerJson = pkgVersion.Split(',');
 
-            pkgVer = int.Parse(pkgVerJsom[0]);
+            pkgVer = int.Parse(pkgVerJson[0]);
         }
         if (!string.IsNullOrEmpty(wrVersion))
         {
@@ -155,9 +155,9 @@ public class UpdateController
             localVersion = pkgVer;
 
             //对版本文件json进行解析
-            if (pkgVerJsom.Length > 1)
+            if (pkgVerJson.Length > 1)
             {
-                localUpperVersion = int.Parse(pkgVerJsom[1]);
+                localUpperVersion = int.Parse(pkgVerJson[1]);
             }
             else
             {

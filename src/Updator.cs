@@ -189,15 +189,9 @@ public class UpdateController
             //网络连接不佳，读不到NetVersion
             if (!string.IsNullOrEmpty(www.error))
             {
-			    needtry ++;
-                Debug.LogWarning("Try " + needtry + " Time ! Get Server Version :" + www.error);
+                Debug.LogWarning("Try " + (needtry + 1) + " Time ! Get Server Version :" + www.error);
 			    //尝试3次，尝试是否有网络
-			    if(needtry < 3)
-                {
-				  TryToConnectNetPopup(view.notificationGO);
-				}else{
-				  LeaveGamePopup(view.notificationGO);
-				}
+			    UpdateFailed();
                 yield break;
             }
 
@@ -486,7 +480,7 @@ public class UpdateController
 		popupView.SentContentExit("陛下，奴婢实在是做不到啊");
 	}
 
-    //下载失败，和连不上网一样让玩家重试，3次后退出
+    //连不上网或下载失败时让玩家重试，3次后退出
     private void UpdateFailed()
     {
         needtry ++;
